@@ -132,7 +132,7 @@ namespace AxSHDocVw
 
         protected override void WndProc(ref Message m)
         {
-            if (m.Msg != 0x317 || this.document == null)
+            if (m.Msg != 0x317)
             {
                 base.WndProc(ref m);
                 return;
