@@ -4,23 +4,25 @@ typedef int (*WindowProcedure)(void *window, unsigned int message, unsigned int 
 static void *windows[256];
 static WindowProcedure procedures[256];
 
-/* Only GWLP_WNDPROC (-4) is kept; a null procedure frees the window's place. */
-void *SetWindowLongPtr(void *window, int index, WindowProcedure procedure)
+static int Find(void *window)
 {
     int i, free = -1;
     for (i = 0; i < 256; i++)
     {
-        if (windows[i] == window && procedures[i])
-            break;
+        if (procedures[i] && windows[i] == window)
+            return i;
         if (free < 0 && !procedures[i])
             free = i;
     }
-    if (i == 256)
-    {
-        if (free < 0)
-            return 0;
-        i = free;
-    }
+    return free;
+}
+
+/* Only GWLP_WNDPROC (-4) is kept; a null procedure frees the window's place. */
+void *SetWindowLongPtr(void *window, int index, WindowProcedure procedure)
+{
+    int i = Find(window);
+    if (i < 0)
+        return 0;
     WindowProcedure previous = procedures[i];
     windows[i] = window;
     procedures[i] = procedure;
@@ -29,10 +31,6 @@ void *SetWindowLongPtr(void *window, int index, WindowProcedure procedure)
 
 int SendMessage(void *window, unsigned int message, unsigned int wParam, unsigned int lParam)
 {
-    for (int i = 0; i < 256; i++)
-    {
-        if (windows[i] == window && procedures[i])
-            return procedures[i](window, message, wParam, lParam);
-    }
-    return 0;
+    int i = Find(window);
+    return i < 0 || !procedures[i] ? 0 : procedures[i](window, message, wParam, lParam);
 }
