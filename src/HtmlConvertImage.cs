@@ -332,10 +332,11 @@ namespace CydeZo
                 IntPtr hdc = g.GetHdc();
                 IntPtr hBitmap = bitmap.GetHbitmap();
                 
-                SelectObject(hdc, hBitmap);
+                IntPtr hOldBitmap = SelectObject(hdc, hBitmap);
                 SendMessage(_IEControl.Handle, 0x317, (uint)(int)hdc, 0x3e);
                 Bitmap result = System.Drawing.Image.FromHbitmap(hBitmap);
 
+                SelectObject(hdc, hOldBitmap);
                 DeleteObject(hBitmap);
                 g.ReleaseHdc(hdc);
 

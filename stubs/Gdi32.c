@@ -1,5 +1,6 @@
 /* Stand-in for Windows' Gdi32.dll: the bitmap selected into each DC. A DC is matched by the low 32 bits
-   of its handle, as GDI handles are 32-bit values; bitmaps are libgdiplus images. */
+   of its handle, as GDI handles are 32-bit values; bitmaps are libgdiplus images. As on Windows,
+   a bitmap still selected into a DC is not deleted. */
 extern int GdipDisposeImage(void *image);
 
 static unsigned int contexts[256];
@@ -41,7 +42,7 @@ int DeleteObject(void *object)
     for (int i = 0; i < 256; i++)
     {
         if (bitmaps[i] == object)
-            bitmaps[i] = 0;
+            return 0;
     }
     return GdipDisposeImage(object) == 0;
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
@@ -32,6 +33,15 @@ namespace CydeZo
             int[][] rows = Rows(file);
             Assert.Contains(rows.First(), pixel => pixel == Color.White.ToArgb());
             Assert.Contains(rows.Skip(rows.Length * 3 / 4).SelectMany(row => row), pixel => Color.FromArgb(pixel).GetBrightness() < 0.5f);
+
+            Process process = Process.GetCurrentProcess();
+            long memory = process.PrivateMemorySize64;
+            for (int i = 0; i < 20; i++)
+            {
+                new HtmlConvertImage().ConvertImage(this.page, this.directory, "again");
+            }
+            process.Refresh();
+            Assert.True(process.PrivateMemorySize64 - memory < 10 * rows.Length * rows[0].Length * 4, "the captured bitmaps are not freed");
         }
 
         [Fact]
