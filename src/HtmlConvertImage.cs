@@ -289,7 +289,10 @@ namespace CydeZo
 				
 		private void OnDocumentComplete(object sender, AxSHDocVw.DWebBrowserEvents2_DocumentCompleteEvent e)
 		{
-			this.documentCompleted = true;
+			if (e.pDisp == this._IEControl.GetOcx())
+			{
+				this.documentCompleted = true;
+			}
 		}
 
 		protected override void Dispose(bool mDisposing)

@@ -20,6 +20,7 @@ namespace AxSHDocVw
 
     public class DWebBrowserEvents2_DocumentCompleteEvent
     {
+        public object pDisp;
     }
 
     public class DWebBrowserEvents2_NewWindow2Event
@@ -107,7 +108,7 @@ namespace AxSHDocVw
             this.document = new HtmlDocument(text, size.Width + 2 * PageMargin, size.Height + 2 * PageMargin);
 
             this.ReadyState = tagREADYSTATE.READYSTATE_COMPLETE;
-            this.DocumentComplete?.Invoke(this, new DWebBrowserEvents2_DocumentCompleteEvent());
+            this.DocumentComplete?.Invoke(this, new DWebBrowserEvents2_DocumentCompleteEvent { pDisp = this });
         }
 
         protected override void OnHandleCreated(EventArgs e)
