@@ -230,12 +230,14 @@ namespace CydeZo
                 if (size.Width < tmp.Width && size.Height < tmp.Height)
                 {
                     done = true;
-                    g.DrawString(MarkStr, font, new SolidBrush(Color.Black), 1, System.Convert.ToInt32(h1.ToString()) / 3);
+                    g.DrawString(MarkStr, font, Brushes.Black, 1, System.Convert.ToInt32(h1.ToString()) / 3);
                 }
                 else
                 {
                     w--;
                 }
+
+                font.Dispose();
             }
 
             for (int x = 1; x < tmp.Width; x++)
@@ -278,13 +280,21 @@ namespace CydeZo
                             b2 = b2 - aa;
                         }
 
-                        g1.DrawEllipse(new Pen(new SolidBrush(Color.Black)), x, y + 1, 0, 0);
-                        g1.DrawEllipse(new Pen(new SolidBrush(Color.FromArgb(alpha, r1, g2, b2))), x, y, 1, 1);
+                        g1.DrawEllipse(Pens.Black, x, y + 1, 0, 0);
+                        using (Pen pen = new Pen(Color.FromArgb(alpha, r1, g2, b2)))
+                        {
+                            g1.DrawEllipse(pen, x, y, 1, 1);
+                        }
                     }
                 }
             }
 
             g1.Save();
+
+            g1.Dispose();
+            g.Dispose();
+            tmpOut.Dispose();
+            tmp.Dispose();
         }		
 				
 		private void OnDocumentComplete(object sender, AxSHDocVw.DWebBrowserEvents2_DocumentCompleteEvent e)
