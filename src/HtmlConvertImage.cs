@@ -78,19 +78,19 @@ namespace CydeZo
         public string[] ConvertImage(string mUrl, int mPageLength, string mOutputDir, string mOutputFile)
         {
             this.CreateControl();
-            var r = this.CreateFiles(mUrl, mPageLength, mOutputDir, mOutputFile);
+            var result = this.CreateFiles(mUrl, mPageLength, mOutputDir, mOutputFile);
             this.Dispose();
 
-            return r;
+            return result;
         }
 
         public string ConvertImage(string mUrl, string mOutputDir, string mOutputFile)
         {
             this.CreateControl();
-            var r = this.CreateFile(mUrl, mOutputDir, mOutputFile);
+            var result = this.CreateFile(mUrl, mOutputDir, mOutputFile);
             this.Dispose();
 
-            return r;
+            return result;
         }
 
         private string[] CreateFiles(string mUrl, int mPageLength, string mOutputDir, string mOutputFile)
@@ -120,8 +120,8 @@ namespace CydeZo
             Bitmap source = this.CaptureImage();
             if (source != null)
             {
-                Bitmap tmp = new System.Drawing.Bitmap(source.Width, mPageLength);
-                Graphics g = System.Drawing.Graphics.FromImage(tmp);
+                Bitmap page = new System.Drawing.Bitmap(source.Width, mPageLength);
+                Graphics g = System.Drawing.Graphics.FromImage(page);
 
                 int countPage = (int)Math.Floor((double)(source.Height / mPageLength));
                 if ((countPage * mPageLength) < source.Height)
@@ -134,19 +134,19 @@ namespace CydeZo
                 for (int i = 0; i < result.GetLength(0); i++)
                 {
                     g.Clear(System.Drawing.Color.White);
-                    g.DrawImage(source, new Rectangle(-2, -2, tmp.Width, mPageLength), new Rectangle(0, i * mPageLength, tmp.Width, mPageLength), System.Drawing.GraphicsUnit.Pixel);
+                    g.DrawImage(source, new Rectangle(-2, -2, page.Width, mPageLength), new Rectangle(0, i * mPageLength, page.Width, mPageLength), System.Drawing.GraphicsUnit.Pixel);
 
-                    this.AddCopyRight(ref tmp);
+                    this.AddCopyRight(ref page);
 
                     result[i] = mOutputDir + mOutputFile + i + ".png";
 
-                    tmp.Save(result[i], ImageFormat.Png);
+                    page.Save(result[i], ImageFormat.Png);
                 }
 
                 source.Dispose();
 
                 g.Dispose();
-                tmp.Dispose();
+                page.Dispose();
 
                 return result;
             }
@@ -181,22 +181,22 @@ namespace CydeZo
             Bitmap source = this.CaptureImage();
             if (source != null)
             {
-                Bitmap tmp = new System.Drawing.Bitmap(source.Width, source.Height);
-                Graphics g = System.Drawing.Graphics.FromImage(tmp);
+                Bitmap image = new System.Drawing.Bitmap(source.Width, source.Height);
+                Graphics g = System.Drawing.Graphics.FromImage(image);
 
                 g.Clear(System.Drawing.Color.White);
-                g.DrawImage(source, new Rectangle(-2, -2, tmp.Width, tmp.Height));
+                g.DrawImage(source, new Rectangle(-2, -2, image.Width, image.Height));
 
-                this.AddCopyRight(ref tmp);
+                this.AddCopyRight(ref image);
 
                 string result = mOutputDir + mOutputFile + ".png";
 
-                tmp.Save(result, ImageFormat.Png);
+                image.Save(result, ImageFormat.Png);
 
                 source.Dispose();
 
                 g.Dispose();
-                tmp.Dispose();
+                image.Dispose();
 
                 return result;
             }
@@ -211,90 +211,90 @@ namespace CydeZo
                 return;
             }
 
-            int w = 250;
+            int fontSize = 250;
 
-            int w1 = mOutputImage.Width;
-            int h1 = mOutputImage.Height;
-            Bitmap tmp = new Bitmap(w1, h1);
-            Bitmap tmpOut = new Bitmap(mOutputImage);
-            Graphics g = Graphics.FromImage(tmp);
-            Graphics g1 = Graphics.FromImage(mOutputImage);
+            int width = mOutputImage.Width;
+            int height = mOutputImage.Height;
+            Bitmap markImage = new Bitmap(width, height);
+            Bitmap originalImage = new Bitmap(mOutputImage);
+            Graphics markGraphics = Graphics.FromImage(markImage);
+            Graphics outputGraphics = Graphics.FromImage(mOutputImage);
             bool done = false;
-            g.Clear(Color.White);
+            markGraphics.Clear(Color.White);
             while (!done)
             {
-                Font font = new Font("Verdana", w, System.Drawing.FontStyle.Italic);
-                SizeF size = new SizeF(w1, h1);
-                size = g.MeasureString(MarkStr, font);
+                Font font = new Font("Verdana", fontSize, System.Drawing.FontStyle.Italic);
+                SizeF size = new SizeF(width, height);
+                size = markGraphics.MeasureString(MarkStr, font);
 
-                if (size.Width < tmp.Width && size.Height < tmp.Height)
+                if (size.Width < markImage.Width && size.Height < markImage.Height)
                 {
                     done = true;
-                    g.DrawString(MarkStr, font, Brushes.Black, 1, System.Convert.ToInt32(h1.ToString()) / 3);
+                    markGraphics.DrawString(MarkStr, font, Brushes.Black, 1, System.Convert.ToInt32(height.ToString()) / 3);
                 }
                 else
                 {
-                    w--;
+                    fontSize--;
                 }
 
                 font.Dispose();
             }
 
-            for (int x = 1; x < tmp.Width; x++)
+            for (int x = 1; x < markImage.Width; x++)
             {
-                for (int y = 1; y < tmp.Height; y++)
+                for (int y = 1; y < markImage.Height; y++)
                 {
-                    if (tmp.GetPixel(x, y).ToArgb() == Color.Black.ToArgb())
+                    if (markImage.GetPixel(x, y).ToArgb() == Color.Black.ToArgb())
                     {
-                        int alpha = tmpOut.GetPixel(x, y).A;
-                        int r = tmpOut.GetPixel(x, y).R;
-                        int gg = tmpOut.GetPixel(x, y).G;
-                        int bb = tmpOut.GetPixel(x, y).B;
-                        int r1 = r;
-                        int g2 = gg;
-                        int b2 = bb;
-                        int aa = 10;
+                        int alpha = originalImage.GetPixel(x, y).A;
+                        int lightRed = originalImage.GetPixel(x, y).R;
+                        int lightGreen = originalImage.GetPixel(x, y).G;
+                        int lightBlue = originalImage.GetPixel(x, y).B;
+                        int darkRed = lightRed;
+                        int darkGreen = lightGreen;
+                        int darkBlue = lightBlue;
+                        int shade = 10;
 
-                        if ((bb + aa) < 255)
+                        if ((lightBlue + shade) < 255)
                         {
-                            bb = bb + aa;
+                            lightBlue = lightBlue + shade;
                         }
-                        if ((gg + aa) < 255)
+                        if ((lightGreen + shade) < 255)
                         {
-                            gg = gg + aa;
+                            lightGreen = lightGreen + shade;
                         }
-                        if ((r + aa) < 255)
+                        if ((lightRed + shade) < 255)
                         {
-                            r = r + aa;
+                            lightRed = lightRed + shade;
                         }
-                        if ((r1 - aa) > 0)
+                        if ((darkRed - shade) > 0)
                         {
-                            r1 = r1 - aa;
+                            darkRed = darkRed - shade;
                         }
-                        if ((g2 - aa) > 0)
+                        if ((darkGreen - shade) > 0)
                         {
-                            g2 = g2 - aa;
+                            darkGreen = darkGreen - shade;
                         }
-                        if ((b2 - aa) > 0)
+                        if ((darkBlue - shade) > 0)
                         {
-                            b2 = b2 - aa;
+                            darkBlue = darkBlue - shade;
                         }
 
-                        g1.DrawEllipse(Pens.Black, x, y + 1, 0, 0);
-                        using (Pen pen = new Pen(Color.FromArgb(alpha, r1, g2, b2)))
+                        outputGraphics.DrawEllipse(Pens.Black, x, y + 1, 0, 0);
+                        using (Pen pen = new Pen(Color.FromArgb(alpha, darkRed, darkGreen, darkBlue)))
                         {
-                            g1.DrawEllipse(pen, x, y, 1, 1);
+                            outputGraphics.DrawEllipse(pen, x, y, 1, 1);
                         }
                     }
                 }
             }
 
-            g1.Save();
+            outputGraphics.Save();
 
-            g1.Dispose();
-            g.Dispose();
-            tmpOut.Dispose();
-            tmp.Dispose();
+            outputGraphics.Dispose();
+            markGraphics.Dispose();
+            originalImage.Dispose();
+            markImage.Dispose();
         }		
 				
 		private void OnDocumentComplete(object sender, AxSHDocVw.DWebBrowserEvents2_DocumentCompleteEvent e)
