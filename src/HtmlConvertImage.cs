@@ -123,7 +123,7 @@ namespace CydeZo
                 Bitmap page = new System.Drawing.Bitmap(source.Width, mPageLength);
                 Graphics g = System.Drawing.Graphics.FromImage(page);
 
-                int countPage = (int)Math.Floor((double)(source.Height / mPageLength));
+                int countPage = source.Height / mPageLength;
                 if ((countPage * mPageLength) < source.Height)
                 {
                     countPage++;
@@ -224,13 +224,12 @@ namespace CydeZo
             while (!done)
             {
                 Font font = new Font("Verdana", fontSize, System.Drawing.FontStyle.Italic);
-                SizeF size = new SizeF(width, height);
-                size = markGraphics.MeasureString(MarkStr, font);
+                SizeF size = markGraphics.MeasureString(MarkStr, font);
 
                 if (size.Width < markImage.Width && size.Height < markImage.Height)
                 {
                     done = true;
-                    markGraphics.DrawString(MarkStr, font, Brushes.Black, 1, System.Convert.ToInt32(height.ToString()) / 3);
+                    markGraphics.DrawString(MarkStr, font, Brushes.Black, 1, height / 3);
                 }
                 else
                 {
@@ -341,12 +340,12 @@ namespace CydeZo
 
                 Bitmap bitmap = new System.Drawing.Bitmap(width, height, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
 
-                Graphics g = System.Drawing.Graphics.FromImage((System.Drawing.Image)bitmap);
+                Graphics g = System.Drawing.Graphics.FromImage(bitmap);
                 IntPtr hdc = g.GetHdc();
                 IntPtr hBitmap = bitmap.GetHbitmap();
                 
                 IntPtr hOldBitmap = SelectObject(hdc, hBitmap);
-                SendMessage(_IEControl.Handle, 0x317, (uint)(int)hdc, 0x3e);
+                SendMessage(_IEControl.Handle, 0x317, (uint)hdc, 0x3e);
                 Bitmap result = System.Drawing.Image.FromHbitmap(hBitmap);
 
                 SelectObject(hdc, hOldBitmap);
